@@ -1,0 +1,25 @@
+using System.Windows;
+
+namespace WssGui
+{
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+            System.Console.WriteLine("Serv not start");
+            System.Threading.Thread thread1 = new System.Threading.Thread(delegate () {
+                WsServer.WsServerStart();
+            });
+            thread1.Start();
+        }
+
+        private void Meow_Click(object sender, RoutedEventArgs e)
+        {
+            MessageBox.Show("Meow");
+        }
+    }
+}
