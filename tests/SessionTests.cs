@@ -36,17 +36,13 @@ namespace Tests
             }
         }
 
-        public static string Send(int port, string command, bool answered = true)
+        public static string Send(int port, string command)
         {
             using (var client = Connect(port))
             {
                 var stream = client.GetStream();
                 var bytes = Encoding.UTF8.GetBytes(command);
                 stream.Write(bytes, 0, bytes.Length);
-                if (!answered)
-                {
-                    return null;
-                }
                 stream.ReadTimeout = 5000;
                 var answer = new byte[1024];
                 return Encoding.UTF8.GetString(answer, 0, stream.Read(answer, 0, answer.Length));
@@ -88,19 +84,22 @@ namespace Tests
         {
             var id = Servers.Send(Servers.SrezPort, "SetUserSession 9");
 
-            Servers.Send(Servers.SrezPort, "UpdateUserSession " + id, false);
+            Assert.Equal("", Servers.Send(Servers.SrezPort, "UpdateUserSession " + id));
 
             Assert.NotNull(Servers.FinishOf(id));
         }
 
         [Theory]
-        [InlineData("SetUserSession abc")]
-        [InlineData("UpdateUserSession abc")]
-        public void SrezBadArgumentClosesWithNothingAndServerGoesOn(string command)
+        [InlineData(Servers.SrezPort, "SetUserSession abc")]
+        [InlineData(Servers.SrezPort, "UpdateUserSession abc")]
+        [InlineData(Servers.SrezPort, "UpdateUserSession 999999")]
+        [InlineData(Servers.WsServerPort, "UpdateUserSession 999999")]
+        [InlineData(Servers.WsServerPort, "Hello")]
+        public void RefusedCommandClosesWithNothingAndServerGoesOn(int port, string command)
         {
-            Assert.Equal("", Servers.Send(Servers.SrezPort, command));
+            Assert.Equal("", Servers.Send(port, command));
 
-            var id = Servers.Send(Servers.SrezPort, "SetUserSession 8");
+            var id = Servers.Send(port, "SetUserSession 8");
 
             Assert.Equal("8", Servers.Stored(id).User);
         }
@@ -118,7 +117,7 @@ namespace Tests
         {
             var id = Servers.Send(Servers.WsServerPort, "SetUserSession olga");
 
-            Servers.Send(Servers.WsServerPort, "UpdateUserSession " + id, false);
+            Assert.Equal("", Servers.Send(Servers.WsServerPort, "UpdateUserSession " + id));
 
             Assert.NotNull(Servers.FinishOf(id));
         }

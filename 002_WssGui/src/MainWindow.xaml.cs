@@ -12,8 +12,16 @@ namespace WssGui
             InitializeComponent();
             System.Console.WriteLine("Serv not start");
             System.Threading.Thread thread1 = new System.Threading.Thread(delegate () {
-                WsServer.WsServerStart();
+                try
+                {
+                    WsServer.WsServerStart();
+                }
+                catch (System.Exception ex)
+                {
+                    System.Console.WriteLine(ex.Message);
+                }
             });
+            thread1.IsBackground = true;
             thread1.Start();
         }
 

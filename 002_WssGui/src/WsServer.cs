@@ -32,47 +32,61 @@ namespace WssGui
                 data += WsServerResponseClient();
                 string[] dataSplit = data.Split(' ');
 
-                if (dataSplit[0] == "SetUserSession" && dataSplit.Length > 1)
+                try
                 {
-                    WebRequest request = GetWebRequest("/set_session_user");
-
-                    string json = JsonConvert.SerializeObject(new
+                    if (dataSplit[0] == "SetUserSession" && dataSplit.Length > 1)
                     {
-                        login = dataSplit[1],
-                        dateStart = DateTime.Now.ToString()
-                    }, Formatting.Indented);
+                        WebRequest request = GetWebRequest("/set_session_user");
 
-                    using (StreamWriter sw = new StreamWriter(request.GetRequestStream()))
-                    {
-                        sw.Write(json);
+                        string json = JsonConvert.SerializeObject(new
+                        {
+                            login = dataSplit[1],
+                            dateStart = DateTime.Now.ToString()
+                        }, Formatting.Indented);
+
+                        using (StreamWriter sw = new StreamWriter(request.GetRequestStream()))
+                        {
+                            sw.Write(json);
+                        }
+
+                        var response = request.GetResponse();
+                        using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+                        {
+                            RespSetSessionUser result = JsonConvert.DeserializeObject<RespSetSessionUser>(sr.ReadToEnd());
+                            WsServerSendMessage(result.id_user_session.ToString());
+                            WsServerHandlerClose();
+                        }
+
                     }
-
-                    var response = request.GetResponse();
-                    using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+                    else if (dataSplit[0] == "UpdateUserSession" && dataSplit.Length > 1
+                             && int.TryParse(dataSplit[1], out int idUserSession))
                     {
-                        RespSetSessionUser result = JsonConvert.DeserializeObject<RespSetSessionUser>(sr.ReadToEnd());
-                        WsServerSendMessage(result.id_user_session.ToString());
-                        WsServerHandlerClose();
-                    }
+                        WebRequest request = GetWebRequest("/update_session_user");
 
+                        string json = JsonConvert.SerializeObject(new
+                        {
+                            id_user_session = idUserSession,
+                            dateEnd = DateTime.Now.ToString()
+                        }, Formatting.Indented);
+
+                        using (StreamWriter sw = new StreamWriter(request.GetRequestStream()))
+                        {
+                            sw.Write(json);
+                        }
+
+                        using (var response = request.GetResponse())
+                        {
+                            WsServerHandlerClose();
+                        }
+                    }
+                    else
+                    {
+                        handlerSocket.Close();
+                    }
                 }
-                else if (dataSplit[0] == "UpdateUserSession" && dataSplit.Length > 1
-                         && int.TryParse(dataSplit[1], out int idUserSession))
+                catch (WebException)
                 {
-                    WebRequest request = GetWebRequest("/update_session_user");
-
-                    string json = JsonConvert.SerializeObject(new
-                    {
-                        id_user_session = idUserSession,
-                        dateEnd = DateTime.Now.ToString()
-                    }, Formatting.Indented);
-
-                    using (StreamWriter sw = new StreamWriter(request.GetRequestStream()))
-                    {
-                        sw.Write(json);
-                    }
-
-                    var response = request.GetResponse();
+                    handlerSocket.Close();
                 }
             }
         }
