@@ -11,7 +11,7 @@ namespace WssGui
         {
             InitializeComponent();
             System.Console.WriteLine("Serv not start");
-            System.Threading.Thread thread1 = new System.Threading.Thread(delegate () {
+            System.Threading.Thread serverThread = new System.Threading.Thread(delegate () {
                 try
                 {
                     WsServer.WsServerStart();
@@ -21,8 +21,8 @@ namespace WssGui
                     System.Console.WriteLine(ex.Message);
                 }
             });
-            thread1.IsBackground = true;
-            thread1.Start();
+            serverThread.IsBackground = true;
+            serverThread.Start();
         }
 
         private void Meow_Click(object sender, RoutedEventArgs e)

@@ -29,7 +29,7 @@ namespace WssGui
             {
                 handlerSocket = socket.Accept();
                 string data = null;
-                data += WsServerResponseClient();
+                data += WsServerReceiveMessage();
                 string[] dataSplit = data.Split(' ');
 
                 try
@@ -99,7 +99,7 @@ namespace WssGui
             return request;
         }
 
-        public static string WsServerResponseClient()
+        public static string WsServerReceiveMessage()
         {
             return Encoding.UTF8.GetString(bytes, 0, handlerSocket.Receive(bytes));
         }
