@@ -49,13 +49,11 @@ namespace WebSocketServerSrez
                 {
                     Socket handler = sListener.Accept();
 
-                    string data = null;
-
                     byte[] bytes = new byte[1024];
 
                     int bytesRec = handler.Receive(bytes);
 
-                    data += Encoding.UTF8.GetString(bytes, 0, bytesRec);
+                    string data = Encoding.UTF8.GetString(bytes, 0, bytesRec);
 
                     string[] command = data.Split(' ');
                     

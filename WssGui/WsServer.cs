@@ -28,8 +28,7 @@ namespace WssGui
             while (true)
             {
                 handlerSocket = socket.Accept();
-                string data = null;
-                data += WsServerReceiveMessage();
+                string data = WsServerReceiveMessage();
                 string[] dataSplit = data.Split(' ');
 
                 try
